@@ -83,8 +83,8 @@ drop table #filetmp";
             // The explicit cast parses the attribute as int. It throws if the attribute is missing
             // or not numeric.
             truncated = (int)targetxml.Element("FileTarget").Attribute("truncated");
-            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
-            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
         }
 
         private DataTable InitializeTable()
@@ -552,9 +552,10 @@ drop table #filetmp";
             }
 
             int eventCounter = 0;
-            // WaitAny returns 1 only when the exit event is set, and that ends the loop. The
-            // new-item event is auto-reset, so each Set releases one waiting consumer.
-            while (WaitHandle.WaitAny(_syncEvents.EventArray) != 1)
+            // WaitAny returns 1 only when the exit event is set; the loop then goes on until the
+            // queue is empty. The new-item event is auto-reset, so each Set releases one waiting
+            // consumer, and Sets that come before a consumer waits again leave items queued.
+            while (WaitHandle.WaitAny(_syncEvents.EventArray) != 1 || _queue.Count > 0)
             {
                 // WaitAny returns index into array of wait
                 // handles, indicating which event was signaled
@@ -563,7 +564,10 @@ drop table #filetmp";
                 // The queue is shared with the producer. Both sides lock the same SyncRoot.
                 lock (((ICollection)_queue).SyncRoot)
                 {
-                    fe = _queue.Dequeue();
+                    if (!_queue.TryDequeue(out fe))
+                    {
+                        continue;
+                    }
                 }
 
                 dr = stager.Rows.Add();
@@ -589,20 +593,27 @@ drop table #filetmp";
                 // stage is then emptied.
                 if (stager.Rows.Count == 100)
                 {
-                    lock (locker)
-                    {
-                        foreach (DataRow d in stager.Rows)
-                        {
-                            // With false, the loaded rows keep their added state and are not
-                            // accepted.
-                            targetinfo.LoadDataRow(d.ItemArray, false);
-                        }
-
-                    }
-                    stager.Clear();
+                    FlushStage(stager);
                 }
             }
+            // Rows still staged when the queue runs dry go in as well.
+            FlushStage(stager);
             Console.WriteLine("Consumer Thread: consumed {0} items", eventCounter);
+        }
+
+        private void FlushStage(DataTable stager)
+        {
+            lock (locker)
+            {
+                foreach (DataRow d in stager.Rows)
+                {
+                    // With false, the loaded rows keep their added state and are not
+                    // accepted.
+                    targetinfo.LoadDataRow(d.ItemArray, false);
+                }
+
+            }
+            stager.Clear();
         }
 
         public void ProduceEvents()
@@ -695,8 +706,8 @@ drop table #filetmp";
             XDocument targetxml = XDocument.Parse(targetString);
 
             truncated = (int)targetxml.Element("FileTarget").Attribute("truncated");
-            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
-            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
 
             // The producer runs below normal priority and the two consumers above normal. The
             // consumers start first so they are already waiting when items arrive.
@@ -718,7 +729,8 @@ drop table #filetmp";
 
             // Wait for threads to finish
             pp.Join();
-            // Each consumer returns only when the exit event is set.
+            _syncEvents.ExitThreadEvent.Set();
+            // Each consumer returns only when the exit event is set and the queue is empty.
             pc1.Join();
             pc2.Join();
         }
@@ -736,8 +748,8 @@ drop table #filetmp";
             XDocument targetxml = XDocument.Parse(targetString);
 
             truncated = (int)targetxml.Element("FileTarget").Attribute("truncated");
-            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
-            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
 
 
             string filepath = Parent.Options["filename"].Value;
@@ -830,8 +842,8 @@ drop table #filetmp";
             XDocument targetxml = XDocument.Parse(targetString);
 
             truncated = (int)targetxml.Element("FileTarget").Attribute("truncated");
-            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
-            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
 
 
             string filepath = Parent.Options["filename"].Value;
@@ -878,8 +890,8 @@ drop table #filetmp";
             XDocument targetxml = XDocument.Parse(targetString);
 
             truncated = (int)targetxml.Element("FileTarget").Attribute("truncated");
-            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
-            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            buffersdropped = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("dropped");
+            bufferslogged = (int)targetxml.Element("FileTarget").Element("Buffers").Attribute("logged");
 
 
             string filepath = Parent.Options["filename"].Value;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using XEvents.Library.Targets;
 using System.Data;
-using XEvents.Library.Watcher;
 
 namespace XEvents.Library.Targets
 {
