@@ -1,7 +1,6 @@
 namespace ReadTarget
 {
     using System;
-    using System.ComponentModel;
     using System.Data;
     using System.Linq;
     using System.Threading;
