@@ -71,7 +71,7 @@ namespace SqlServerStandIn
             {
                 foreach (XElement c in o.Elements("column"))
                 {
-                    columns.Rows.Add(new object[] { (string)c.Attribute("name"), (string)o.Attribute("name"), PackageGuid((string)o.Attribute("package")), (string)c.Attribute("column_type") });
+                    columns.Rows.Add(new object[] { (string)c.Attribute("name"), (string)o.Attribute("name"), Package((string)o.Attribute("package"))?[1], (string)c.Attribute("column_type") });
                 }
             }
             int sessionId = 65536;
@@ -109,9 +109,12 @@ namespace SqlServerStandIn
             return this.views[name] = new ResultSet(columns);
         }
 
-        private object PackageGuid(string package)
+        /// <summary>
+        /// The package's row of sys.dm_xe_packages (name, guid, module_guid), or null.
+        /// </summary>
+        private object[] Package(string name)
         {
-            return this.views["sys.dm_xe_packages"].Rows.Where(p => (string)p[0] == package).Select(p => p[1]).FirstOrDefault();
+            return this.views["sys.dm_xe_packages"].Rows.FirstOrDefault(p => (string)p[0] == name);
         }
 
         /// <summary>
@@ -217,7 +220,7 @@ namespace SqlServerStandIn
                 foreach (XElement e in events.Elements("event"))
                 {
                     IXmlLineInfo at = e;
-                    object[] package = this.views["sys.dm_xe_packages"].Rows.FirstOrDefault(p => (string)p[0] == (string)e.Attribute("package"));
+                    object[] package = Package((string)e.Attribute("package"));
                     result.Rows.Add(new object[] { package?[2], package?[1], (string)e.Attribute("name"), e.ToString(SaveOptions.DisableFormatting), file, (long)(lineStarts[at.LineNumber - 2] + at.LinePosition - 2) });
                 }
             }
