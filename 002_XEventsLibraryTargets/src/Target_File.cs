@@ -28,7 +28,7 @@ namespace XEvents.Library.Targets
         /// </summary>
         private string FileListCommand = @"
 declare @filename varchar(1000)
-select @filename = cast(f.value as varchar)
+select @filename = cast(f.value as varchar(1000))
 from sys.server_event_sessions s
 join sys.server_event_session_targets t on s.event_session_id = t.event_session_id
 join sys.server_event_session_fields f on t.event_session_id = f.event_session_id 
@@ -956,7 +956,7 @@ drop table #filetmp";
                 {
                     // BeginLoadData starts from the second event of each batch. Every 1000 events
                     // EndLoadData closes the batch and the counter restarts, so the next batch
-                    // opens again.
+                    // opens again. The last, shorter batch is closed after the loop.
                     if (ctr == 1) targetinfo.BeginLoadData();
                     ProcessEvent(fe);
                     ctr++;
@@ -966,6 +966,7 @@ drop table #filetmp";
                         ctr = 0;
                     }
                 }
+                targetinfo.EndLoadData();
             }
         }
 

@@ -5,6 +5,7 @@ namespace XEvents.Library.Tests
     using System.ComponentModel;
     using System.Data;
     using System.Linq;
+    using System.Threading.Tasks;
     using System.Xml;
     using System.Xml.Linq;
     using XEvents.Library.Targets;
@@ -113,7 +114,7 @@ namespace XEvents.Library.Tests
                 (t => t.LoadTargetDataOld(), true, true),
                 (t => t.LoadTargetData2(), false, true),
                 (t => t.LoadTargetDataBulk_old(), true, true),
-                (t => t.LoadTargetDataAsync(), true, true),
+                (t => Assert.True(Task.Run(t.LoadTargetDataAsync).Wait(TimeSpan.FromSeconds(60))), true, true),
                 (t => t.ProduceEvents(), true, false)
             };
             foreach (var loader in loaders)
@@ -123,6 +124,9 @@ namespace XEvents.Library.Tests
                 Assert.Equal(loader.Events ? Timestamps : new string[0], target.Events.Select(e => e.Timestamp).OrderBy(s => s));
                 Assert.Equal(loader.Rows ? Timestamps : new string[0], (from DataRow r in target.TargetInfo.Rows select (string)r["TimeStamp"]).OrderBy(s => s));
                 Assert.Equal(new[] { 12, 3 }, new[] { target.BuffersLogged, target.BuffersDropped });
+                // No loader leaves the table in load mode, where its constraints go unchecked.
+                target.TargetInfo.Columns["Id"].AllowDBNull = false;
+                Assert.Throws<NoNullAllowedException>(() => target.TargetInfo.Rows.Add());
             }
         }
     }
