@@ -65,8 +65,7 @@ drop table #filetmp";
 
         internal static TargetData GetTargetData(SqlServer server, EventSessionTarget parent)
         {
-            Target_File targetFile = new Target_File(server, parent);
-            return targetFile;
+            return new Target_File(server, parent);
         }
 
         protected override void InitalizeTarget()
@@ -144,7 +143,7 @@ drop table #filetmp";
                     // back to 1.
                     if (ctr % 50 == 0)
                     {
-                        bw.ReportProgress((int)((float)ctr / 1000f * 100f));
+                        bw.ReportProgress((int)(ctr / 1000f * 100f));
                     }
                     if (ctr % 1000 == 0)
                     {
@@ -220,7 +219,7 @@ drop table #filetmp";
                 else
                 {
                     // Starts from FileName, which already holds the '*'. So "C:\x\trace.xel" gives
-                    // "C:\x\trace*.XEM" here, and line 184 then turns it into "C:\x\trace**.XEM".
+                    // "C:\x\trace*.XEM" here, and the return below makes it "C:\x\trace**.XEM".
                     s = FileName.Substring(0, FileName.LastIndexOf(".")) + ".XEM";
                 }
                 return s.Substring(0, s.LastIndexOf(".")) + "*" + s.Substring(s.LastIndexOf("."));
@@ -470,7 +469,7 @@ drop table #filetmp";
                     // gives 25.
                     if (ctr % 50 == 0)
                     {
-                        bw.ReportProgress((int)((float)ctr / (float)fragments.Count * 100f));
+                        bw.ReportProgress((int)((float)ctr / fragments.Count * 100f));
                     }
                     // Redundant with the loop condition, but it ends the loop right after the last
                     // event.

@@ -45,53 +45,51 @@ namespace XEvents.Library.Targets
 
             // Only the first root element is read, and every child of that root is taken as an
             // event whatever its element name.
-            var output = (from e in doc.Elements()
-                          select new Target_PairMatching(server, parent)
-                          {
-                              // The explicit int conversion throws if an attribute is missing or
-                              // its text isn't an integer, so all four counts must be present.
-                              truncated = (int)e.Attribute("truncated"),
-                              orphancount = (int)e.Attribute("orphanCount"),
-                              matchedcount = (int)e.Attribute("matchedCount"),
-                              memorypressuredroppedcount = (int)e.Attribute("memoryPressureDroppedCount"),
-                              events = new FiredEventCollection((from fe in e.Elements()
-                                                                 select new FiredEvent()
-                                                                 {
+            return (from e in doc.Elements()
+                    select new Target_PairMatching(server, parent)
+                    {
+                        // The explicit int conversion throws if an attribute is missing or
+                        // its text isn't an integer, so all four counts must be present.
+                        truncated = (int)e.Attribute("truncated"),
+                        orphancount = (int)e.Attribute("orphanCount"),
+                        matchedcount = (int)e.Attribute("matchedCount"),
+                        memorypressuredroppedcount = (int)e.Attribute("memoryPressureDroppedCount"),
+                        events = new FiredEventCollection((from fe in e.Elements()
+                                                           select new FiredEvent()
+                                                           {
 
 
 
-                                                                     // The event attributes use string conversions, so a
-                                                                     // missing one becomes null instead of failing.
-                                                                     name = (string)fe.Attribute("name"),
-                                                                     package = (string)fe.Attribute("package"),
-                                                                     id = (string)fe.Attribute("id"),
-                                                                     version = (string)fe.Attribute("version"),
-                                                                     timestamp = (string)fe.Attribute("timestamp"),
-                                                                     payloaddata = new EventPayloadItemCollection
-                                                                     (fe.Descendants("data").Select(pc => new EventPayloadItem(server) {
-                                                                         payloaditemtype = "Column",  
-                                                                         name = (string)pc.Attribute("name"),
-                                                                         package = (string)pc.Attribute("package"),
-                                                                         type_name = (string)pc.Element("type").Attribute("name"),
-                                                                         type_package = (string)pc.Element("type").Attribute("package"),
-                                                                         value = pc.Element("value").Value,
-                                                                         text = pc.Element("text").Value
+                                                               // The event attributes use string conversions, so a
+                                                               // missing one becomes null instead of failing.
+                                                               name = (string)fe.Attribute("name"),
+                                                               package = (string)fe.Attribute("package"),
+                                                               id = (string)fe.Attribute("id"),
+                                                               version = (string)fe.Attribute("version"),
+                                                               timestamp = (string)fe.Attribute("timestamp"),
+                                                               payloaddata = new EventPayloadItemCollection
+                                                               (fe.Descendants("data").Select(pc => new EventPayloadItem(server) {
+                                                                   payloaditemtype = "Column",  
+                                                                   name = (string)pc.Attribute("name"),
+                                                                   package = (string)pc.Attribute("package"),
+                                                                   type_name = (string)pc.Element("type").Attribute("name"),
+                                                                   type_package = (string)pc.Element("type").Attribute("package"),
+                                                                   value = pc.Element("value").Value,
+                                                                   text = pc.Element("text").Value
 
-                                                                     }).Union(fe.Descendants("action").Select(pa => new EventPayloadItem(server) {
-                                                                         payloaditemtype = "Action",
-                                                                         name = (string)pa.Attribute("name"),
-                                                                         package = (string)pa.Attribute("package"),
-                                                                         type_name = (string)pa.Element("type").Attribute("name"),
-                                                                         type_package = (string)pa.Element("type").Attribute("package"),
-                                                                         value = pa.Element("value").Value,
-                                                                         text = pa.Element("text").Value
+                                                               }).Union(fe.Descendants("action").Select(pa => new EventPayloadItem(server) {
+                                                                   payloaditemtype = "Action",
+                                                                   name = (string)pa.Attribute("name"),
+                                                                   package = (string)pa.Attribute("package"),
+                                                                   type_name = (string)pa.Element("type").Attribute("name"),
+                                                                   type_package = (string)pa.Element("type").Attribute("package"),
+                                                                   value = pa.Element("value").Value,
+                                                                   text = pa.Element("text").Value
 
-                                                                     })))
+                                                               })))
 
-                                                                 }))
-                          }).ElementAt(0);
-
-            return output;
+                                                           }))
+                    }).ElementAt(0);
         }
 
         //XML convert to datatable, one column per payload item name
